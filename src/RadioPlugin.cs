@@ -219,6 +219,9 @@ namespace PlaceableRadio
 
             visual.AddComponent<MeshFilter>().sharedMesh = mesh;
             visual.AddComponent<MeshRenderer>().sharedMaterial = material;
+            // The LED gets a part of its own, sized and placed like the palette's LED box, whose
+            // material RadioBehaviour finds by name and lights while the radio is on.
+            CreatePrimitive(visual.transform, "Indicator", PrimitiveType.Cube, new Vector3(0f, 0.16f, -0.275f), new Vector3(0.045f, 0.045f, 0.025f), palette[6]);
         }
 
         private static void AddMeshBox(List<Vector3> vertices, List<int> triangles, List<Vector2> uvs, Vector3 center, Vector3 size, Quaternion rotation, int paletteIndex, int paletteSize)
