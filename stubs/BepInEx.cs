@@ -92,7 +92,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             return Bind(section, key, defaultValue, new ConfigDescription(description));
         }
