@@ -22,8 +22,8 @@ namespace PlaceableRadio.Example
             Console.WriteLine("Use: " + radio.GetComponent<Interactable>().Interact(host.Player, false, false));
             Console.WriteLine("Hover: " + radio.GetComponent<Hoverable>().GetHoverText());
 
-            // Frames of 0.1 s until the first track starts again; when nothing plays after 10 s, the
-            // log above says why.
+            // Frames of 0.1 s until the first track starts again (at most about 5.5 hours); when
+            // nothing plays after 10 s, the log above says why.
             AudioSource source = radio.GetComponent<AudioSource>();
             Material led = radio.transform.Find("Visual").Find("Indicator").GetComponent<Renderer>().sharedMaterial;
             AudioClip first = null;
