@@ -143,6 +143,20 @@ namespace PlaceableRadio
             }
         }
 
+        private void OnDestroy()
+        {
+            // Clips decoded at runtime, and the LED's material copy that renderer.materials made,
+            // are not freed with the radio, so an unloaded radio releases them itself.
+            foreach (AudioClip clip in _tracks)
+            {
+                Destroy(clip);
+            }
+            if (_indicatorMaterial != null)
+            {
+                Destroy(_indicatorMaterial);
+            }
+        }
+
         public string GetHoverName()
         {
             return "Radio";

@@ -131,6 +131,12 @@ namespace PlaceableRadio.Tests
             GameObject radio = PlaceRadio(Path.GetRelativePath(AppContext.BaseDirectory, tracks));
             Press(radio);
             Assert.Equal(new[] { "track01", "track1", "track2", "track10" }, Played(radio, 3f).Take(4));
+
+            // Unloading the radio, as leaving its zone does, frees its decoded clips and LED material.
+            AudioClip clip = Source(radio).clip;
+            Material led = radio.transform.Find("Visual").Find("Indicator").GetComponent<Renderer>().sharedMaterial;
+            UnityEngine.Object.Destroy(radio);
+            Assert.True(clip == null && led == null);
         }
 
         [Fact]
