@@ -134,7 +134,7 @@ namespace PlaceableRadio.Tests
 
             // Unloading the radio, as leaving its zone does, frees its decoded clips and LED material.
             AudioClip clip = Source(radio).clip;
-            Material led = radio.transform.Find("Visual").Find("Indicator").GetComponent<Renderer>().sharedMaterial;
+            Material led = LedMaterial(radio);
             UnityEngine.Object.Destroy(radio);
             Assert.True(clip == null && led == null);
         }
@@ -232,7 +232,9 @@ namespace PlaceableRadio.Tests
 
         private static AudioSource Source(GameObject radio) => radio.GetComponent<AudioSource>();
 
-        private static float Led(GameObject radio) => radio.transform.Find("Visual").Find("Indicator").GetComponent<Renderer>().sharedMaterial.color.r;
+        private static Material LedMaterial(GameObject radio) => radio.transform.Find("Visual").Find("Indicator").GetComponent<Renderer>().sharedMaterial;
+
+        private static float Led(GameObject radio) => LedMaterial(radio).color.r;
 
         // The tracks that start playing over the given time, in order.
         private List<string> Played(GameObject radio, float seconds)
