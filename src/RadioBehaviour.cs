@@ -64,8 +64,8 @@ namespace PlaceableRadio
 
             if (_networkView != null)
             {
-                _networkView.Register(RpcToggle, new Action<long>(ToggleRpc));
-                _networkView.Register<int>(RpcAdvance, new Action<long, int>(AdvanceRpc));
+                _networkView.Register(RpcToggle, ToggleRpc);
+                _networkView.Register<int>(RpcAdvance, AdvanceRpc);
             }
         }
 

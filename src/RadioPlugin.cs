@@ -114,8 +114,7 @@ namespace PlaceableRadio
             GameObject prefab = PrefabManager.Instance.GetPrefab("piece_chest_wood");
             if (prefab == null) { ModLogger.LogWarning("Could not find the vanilla wooden chest material source."); return null; }
 
-            Renderer[] renderers = prefab.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer renderer in renderers)
+            foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 // The first renderer with a material and shader wins, so the result depends on the
                 // chest's child order.
@@ -304,10 +303,8 @@ namespace PlaceableRadio
                 Mesh mesh = new Mesh { name = "PlaceableRadio_BakedPart" + index };
                 mesh.CombineMeshes(pair.Value.ToArray(), true, true);
                 mesh.RecalculateBounds();
-                MeshFilter meshFilter = part.AddComponent<MeshFilter>();
-                meshFilter.sharedMesh = mesh;
-                MeshRenderer meshRenderer = part.AddComponent<MeshRenderer>();
-                meshRenderer.sharedMaterial = materials[pair.Key];
+                part.AddComponent<MeshFilter>().sharedMesh = mesh;
+                part.AddComponent<MeshRenderer>().sharedMaterial = materials[pair.Key];
             }
         }
 
@@ -328,8 +325,7 @@ namespace PlaceableRadio
             Renderer renderer = part.GetComponent<Renderer>();
             if (renderer != null && RadioBaseMaterial != null)
             {
-                Material material = new Material(RadioBaseMaterial) { name = "PlaceableRadio_" + objectName, color = color };
-                renderer.sharedMaterial = material;
+                renderer.sharedMaterial = new Material(RadioBaseMaterial) { name = "PlaceableRadio_" + objectName, color = color };
             }
             else if (renderer != null && renderer.material != null)
             {
